@@ -13,8 +13,9 @@ rm -f "$dir/Discord"
 ln "$node" "$dir/Discord" 2>/dev/null || cp "$node" "$dir/Discord"
 cat > "$dir/Update.exe" <<LAUNCHER
 #!/bin/sh
-# Stands in for Discord's Update.exe: starts the Discord stand-in with what follows --process-start-args.
+# Stands in for Discord's Update.exe: runs the Discord stand-in with what follows --process-start-args,
+# and waits, so its end is noticed at once.
 while [ \$# -gt 0 ]; do [ "\$1" = --process-start-args ] && args=\$2; shift; done
-"$dir/Discord" "$here/discord.js" \$args >/dev/null 2>&1 &
+"$dir/Discord" "$here/discord.js" \$args >/dev/null 2>&1 & wait
 LAUNCHER
 chmod +x "$dir/Update.exe"
