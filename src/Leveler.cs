@@ -88,7 +88,8 @@ namespace VoiceLeveler
             try
             {
                 call = await port.Read();
-                foreach (Person person in call.Channel == null ? new List<Person>() : call.Members)
+                // The script lists no members outside a call, so then nothing is heard or levelled.
+                foreach (Person person in call.Members)
                 {
                     if (!heard.TryGetValue(person.Id, out MemberStatus member))
                         heard[person.Id] = member = new MemberStatus(person.Id);
@@ -96,7 +97,7 @@ namespace VoiceLeveler
                     member.Hear(person.Db, person.Volume);
                     present.Add(member);
                 }
-                if (call.Channel != null && !Paused) await Level(present);
+                if (!Paused) await Level(present);
             }
             catch (Exception e)
             {
@@ -122,7 +123,7 @@ namespace VoiceLeveler
             {
                 foreach (KeyValuePair<string, OriginalVolume> original in settings.Originals.ToList())
                 {
-                    await Move(original.Key, original.Value.Name, original.Value.Percent,
+                    await Move(original.Key, original.Value.Percent,
                         original.Value.Name + " back to " + original.Value.Percent.ToString("0") + "%");
                     settings.Originals.Remove(original.Key);
                     settings.Save();
@@ -151,12 +152,12 @@ namespace VoiceLeveler
                     settings.Originals[member.Id] = new OriginalVolume { Name = member.Name, Percent = member.SliderPercent };
                     settings.Save();
                 }
-                await Move(member.Id, member.Name, wanted,
+                await Move(member.Id, wanted,
                     string.Format("{0} {1:0}% → {2:0}%", member.Name, member.SliderPercent, wanted));
             }
         }
 
-        private async Task Move(string id, string name, double percent, string text)
+        private async Task Move(string id, double percent, string text)
         {
             await port.SetVolume(id, percent);
             if (heard.TryGetValue(id, out MemberStatus member))
