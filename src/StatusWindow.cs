@@ -162,7 +162,7 @@ namespace VoiceLeveler.UI
             root.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
 
             // Header, headline, detail, action, welcome, members caption, members, recent changes, footer.
-            for (int i = 0; i < 9; i++) root.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+            for (int i = 0; i < root.RowCount; i++) root.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             // The row indices here must match the Controls.Add positions below. The header gets a
             // fixed 64px and the members card (row 6) takes all leftover height, while the other
             // rows size to their content.
