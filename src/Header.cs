@@ -265,7 +265,7 @@ namespace VoiceLeveler.UI
             // The fill is clamped between the track height, so it is always at least a round dot
             // even at 0% or below, and the full track width for 200% and above. For example, 147%
             // on a 112px track gives 0.735 * 112 = 82px.
-            float fillWidth = (float)Math.Max(track.Height, (Math.Min(1, percent / MaxSliderPercent)) * track.Width);
+            float fillWidth = (float)Math.Max(track.Height, Math.Min(1, percent / MaxSliderPercent) * track.Width);
             RectangleF fill = new RectangleF(track.X, track.Y, fillWidth, track.Height);
             using (GraphicsPath fillPath = Theme.RoundedRect(fill, track.Height / 2))
             using (SolidBrush fillBrush = new SolidBrush(Theme.Accent))

@@ -17,7 +17,7 @@ namespace VoiceLeveler.Discord
         public string Name { get; set; }
 
         /// <summary>The average of every level heard from them; null until they have spoken.</summary>
-        public double? SpeechDb => readings > 0 ? sumDb / readings : (double?)null;
+        public double? SpeechDb => readings > 0 ? sumDb / readings : null;
 
         public double SliderPercent { get; set; }
         public bool HeardEnough => readings >= HeardEnoughReadings;
