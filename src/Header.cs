@@ -103,7 +103,7 @@ namespace VoiceLeveler.UI
         }
     }
 
-    /// <summary>A bordered white panel that holds one piece of content, as in the mockup's cards.</summary>
+    /// <summary>A bordered white panel that holds one piece of content.</summary>
     internal sealed class Card : Panel
     {
         public Card(Control content)
@@ -161,7 +161,7 @@ namespace VoiceLeveler.UI
 
         public void SetMembers(IReadOnlyList<Discord.MemberStatus> people, string whenEmpty)
         {
-            // People still being measured come first, then anyone we've measured, then names we haven't.
+            // People heard enough to level come first, then anyone heard at all, then those who haven't spoken.
             members = people.OrderByDescending(m => m.HeardEnough)
                             .ThenByDescending(m => m.SpeechDb.HasValue)
                             .ThenBy(m => m.Name, StringComparer.CurrentCultureIgnoreCase)
