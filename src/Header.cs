@@ -86,8 +86,8 @@ namespace VoiceLeveler.UI
 
         private int Scaled(int logical)
         {
-            // The control's Graphics DPI is the screen's (Mono has no DeviceDpi). At 144 DPI, 22 becomes 33.
-            using (Graphics g = CreateGraphics()) return (int)Math.Round(logical * g.DpiX / 96.0);
+            // Theme.Dpi is the screen's DPI (Mono has no DeviceDpi). At 144 DPI, 22 becomes 33.
+            return (int)Math.Round(logical * Theme.Dpi / 96.0);
         }
 
         protected override void Dispose(bool disposing)
@@ -296,7 +296,7 @@ namespace VoiceLeveler.UI
 
         private int Scaled(int logical)
         {
-            using (Graphics g = CreateGraphics()) return (int)Math.Round(logical * g.DpiX / 96.0);
+            return (int)Math.Round(logical * Theme.Dpi / 96.0);
         }
 
         protected override void Dispose(bool disposing)
